@@ -160,7 +160,7 @@ namespace DropboxIgnore {
 
         public string Root { get { return root; } }
 
-        Button MakeButton(string text, EventHandler click) {
+        public Button MakeButton(string text, EventHandler click) {
             var b = new Button { Text = text, AutoSize = true, Padding = new Padding(ScaleToDpi(6), ScaleToDpi(2), ScaleToDpi(6), ScaleToDpi(2)) };
             b.Click += click;
             return b;
@@ -286,10 +286,10 @@ namespace DropboxIgnore {
             TreeNode node = tree.Nodes[0];
             string dir = path, file = null;
             if (File.Exists(path)) { dir = Path.GetDirectoryName(path); file = Path.GetFileName(path); }
-            string rootPrefix = root.TrimEnd(FileSystem.PathSeparators) + @"\";
+            string rootPrefix = root.TrimEnd(FileSystem.PathSeparators) + Path.DirectorySeparatorChar;
 
             if (dir.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase)) {
-                foreach (string part in dir.Substring(rootPrefix.Length).Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries)) {
+                foreach (string part in dir.Substring(rootPrefix.Length).Split(FileSystem.PathSeparators, StringSplitOptions.RemoveEmptyEntries)) {
                     LoadChildren(node);
                     TreeNode next = null;
                     foreach (TreeNode c in node.Nodes) {

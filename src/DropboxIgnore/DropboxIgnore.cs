@@ -20,7 +20,7 @@ namespace DropboxIgnore
 
     internal static class FileSystem
     {
-        public static readonly char[] PathSeparators = { '\\' };
+        public static readonly char[] PathSeparators = { '\\', '/' };
 
         // systémové položky Dropboxu a Windows (.dropbox*, desktop.ini, thumbs.db) se vynechávají
         public static bool Skip(string name)
