@@ -35,7 +35,7 @@ namespace DropboxIgnore {
         public MainForm(AppContext ctx, string initialRoot) {
             this.ctx = ctx;
             using (var g = Graphics.FromHwnd(IntPtr.Zero)) DpiScale = g.DpiX / 96f;
-            Text = Localization.Translate("Dropbox – nesynchronizovat složky a soubory") + "  ·  DropboxIgnore 2.1.0";
+            Text = Localization.Translate("Dropbox – nesynchronizovat složky a soubory") + "  ·  DropboxIgnore " + App.Version;
             Font = new Font("Segoe UI", 9F);
             ClientSize = new Size(ScaleToDpi(1180), ScaleToDpi(720));
             StartPosition = FormStartPosition.CenterScreen;
